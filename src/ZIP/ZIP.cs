@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using System.IO;
 namespace Programer.ZIP
 {
@@ -83,9 +83,9 @@ namespace Programer.ZIP
         }
         public static byte[] Zip(string FilePath)
         {
-            // The name keeps the leading backslash, for example "C:\\img\\a.bmp" gives "\\a.bmp";
-            // a path with no backslash gives index -1 and Substring throws.
-            string entryName = FilePath.Substring(FilePath.LastIndexOf('\\'));
+            // The name is the part after the last backslash, for example "C:\\img\\a.bmp" gives
+            // "a.bmp"; a path with no backslash is used whole.
+            string entryName = FilePath.Substring(FilePath.LastIndexOf('\\') + 1);
             FileStream fs = File.Open(FilePath, FileMode.Open);
             Crc32 crc = new Crc32();
             byte[] img = new byte[fs.Length];
