@@ -69,7 +69,11 @@ static class Program
                     Send(stream, reply.ToArray());
                 }
             }
-            catch (IOException) { }
+            catch (Exception e)
+            {
+                // A fault ends this connection only, never the server.
+                Console.WriteLine(e.Message);
+            }
         }
     }
 
