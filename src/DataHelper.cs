@@ -9,8 +9,9 @@ namespace Programer
     {
         /// <summary>
         /// Copies each column into the property with the same name; columns without a matching
-        /// property are skipped. DBNull becomes 0 for numbers, DateTime.MinValue for dates, and
-        /// null otherwise. Any failure returns null, and properties set before it stay set.
+        /// property are skipped. DBNull becomes 0 for numbers, DateTime.MinValue for dates, the
+        /// default (false, 0) for other value types and null otherwise. Any failure returns null,
+        /// and properties set before it stay set.
         /// </summary>
         public static object GetObjectByDataRow(DataRow dr,object ocit)
         {
@@ -30,7 +31,7 @@ namespace Programer
                         else if (tmpprop.PropertyType == typeof(DateTime))
                                 tmpprop.SetValue(ocit, Convert.ChangeType(DateTime.MinValue, tmpprop.PropertyType), null);
                             else
-                                tmpprop.SetValue(ocit, Convert.ChangeType(null, tmpprop.PropertyType), null);
+                                tmpprop.SetValue(ocit, tmpprop.PropertyType.IsValueType ? Activator.CreateInstance(tmpprop.PropertyType) : null, null);
                     }
                 }
                 return ocit;
@@ -70,8 +71,8 @@ namespace Programer
         {
 
             // The backslash keeps "/" literal whatever the culture date separator is; 5 March 2024
-            // 14:07:09 gives "03/05/24 14:07:09".
-            return myDT.ToString(@"MM\/dd\/yy HH:mm:ss");
+            // 14:07:09 gives "03/05/2024 14:07:09".
+            return myDT.ToString(@"MM\/dd\/yyyy HH:mm:ss");
         }
         /// <summary>        
         /// Method for prepare date to SQL format.
@@ -80,7 +81,7 @@ namespace Programer
         /// <returns>Date and time in SQL string format.</returns>
         public static string SQLDate(DateTime myDT)
         {
-            return myDT.ToString(@"MM\/dd\/yy");
+            return myDT.ToString(@"MM\/dd\/yyyy");
         }
         /// <summary>
         /// Prikazuje MessageBox u zavisnosti od MBType

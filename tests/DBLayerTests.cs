@@ -121,6 +121,8 @@ namespace Programer.Tests
             Assert.Equal("0", Scalar("SELECT COUNT(*) FROM Orders"));
             dt.BeginTransaction("A");
             dt.ExeNonQuery("INSERT INTO Orders VALUES (1)", ref sError, "A");
+            Assert.Equal("", Scalar("SELECT COUNT(*) FROM Orders"));
+            Assert.Equal(0, new DataTransaction().ExeNonQuery("INSERT INTO Orders VALUES (9)", ref sError, ""));
             dt.ExeNonQuery("INSERT INTO Orders VALUES (2)", ref sError, "A");
             dt.CommitTransaction("A");
             DataTransaction.mySession.Remove("TransactionModeA");
@@ -132,7 +134,8 @@ namespace Programer.Tests
             Assert.Equal(0, one.ExeNonQuery("INSERT INTO Orders VALUES (4); INSERT INTO Missing VALUES (5)", ref sError, "B"));
             Assert.Contains("no such table: Missing", sError);
             DataTransaction.mySession.Remove("TransactionModeB");
-            Assert.Equal("3", Scalar("SELECT COUNT(*) FROM Orders"));
+            Assert.Equal(1, one.ExeNonQuery("INSERT INTO Orders VALUES (5)", ref sError, "C"));
+            Assert.Equal("4", Scalar("SELECT COUNT(*) FROM Orders"));
         }
 
         [Fact]
@@ -177,6 +180,15 @@ namespace Programer.Tests
             DataTable items = dt.ExecuteDataTable("SELECT Id, Name FROM Items");
             Assert.Equal("cup", items.Rows[0]["Name"]);
             Assert.Equal(7, Convert.ToInt32(items.Rows[0]["Id"]));
+
+            DataTransaction.mySession["TransactionModeO"] = TransactionModes.All;
+            dt.BeginTransaction("O");
+            Assert.Equal(1, dt.ExeNonQuery("INSERT INTO Items VALUES (8, 'pot')", ref sError, "O"));
+            dt.RollBackTransaction("O");
+            DataTransaction.mySession["TransactionModeO"] = TransactionModes.OnePerOne;
+            Assert.Equal(1, dt.ExeNonQuery("INSERT INTO Items VALUES (9, 'jar')", ref sError, "O"));
+            DataTransaction.mySession.Remove("TransactionModeO");
+            Assert.Equal("2", dt.ExeScalar("SELECT COUNT(*) FROM Items", ref sError, ""));
         }
     }
 }

@@ -15,6 +15,8 @@ namespace Programer.Tests
         public double Price { get; set; }
         public DateTime When { get; set; }
         public string Name { get; set; }
+        public bool Active { get; set; }
+        public long Count { get; set; }
     }
 
     public class DataHelperTests
@@ -28,9 +30,11 @@ namespace Programer.Tests
             dt.Columns.Add("When", typeof(DateTime));
             dt.Columns.Add("Name", typeof(string));
             dt.Columns.Add("Unmatched", typeof(string));
+            dt.Columns.Add("Active", typeof(bool));
+            dt.Columns.Add("Count", typeof(long));
             DateTime when = new DateTime(2024, 3, 5);
-            dt.Rows.Add(7, 2.5, when, "pen", "x");
-            dt.Rows.Add(DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
+            dt.Rows.Add(7, 2.5, when, "pen", "x", true, 3L);
+            dt.Rows.Add(DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
 
             Item item = (Item)DataHelper.GetObjectByDataRow(dt.Rows[0], new Item());
             Assert.Equal(7, item.Id);
@@ -43,6 +47,8 @@ namespace Programer.Tests
             Assert.Equal(0.0, empty.Price);
             Assert.Equal(DateTime.MinValue, empty.When);
             Assert.Null(empty.Name);
+            Assert.False(empty.Active);
+            Assert.Equal(0L, empty.Count);
 
             DataTable bad = new DataTable();
             bad.Columns.Add("Id", typeof(string));
@@ -58,9 +64,9 @@ namespace Programer.Tests
             Assert.False(DataHelper.IsNumeric("abc"));
             Assert.False(DataHelper.IsNumeric(null));
 
-            DateTime dt = new DateTime(2024, 3, 5, 14, 7, 9);
-            Assert.Equal("03/05/24 14:07:09", DataHelper.SQLDateTime(dt));
-            Assert.Equal("03/05/24", DataHelper.SQLDate(dt));
+            DateTime dt = new DateTime(1945, 3, 5, 14, 7, 9);
+            Assert.Equal("03/05/1945 14:07:09", DataHelper.SQLDateTime(dt));
+            Assert.Equal("03/05/1945", DataHelper.SQLDate(dt));
 
             Assert.Equal("", DataHelper.ToStringOrEmpty(null));
             Assert.Equal("", DataHelper.ToStringOrEmpty(DBNull.Value));

@@ -14,11 +14,11 @@ namespace Programer.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "a.txt"), "hello zip, hello zip, hello zip");
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "hello zip, šećer, hello zip");
 
             byte[] zipped = ZIP.ZIP.Zip(dir + "\\a.txt");
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "a.txt")), ZIP.ZIP.Unzip(zipped));
-            Assert.Equal("hello zip, hello zip, hello zip", ZIP.ZIP.UnzipString(zipped));
+            Assert.Equal("hello zip, šećer, hello zip", ZIP.ZIP.UnzipString(zipped));
             using (ZipInputStream zis = new ZipInputStream(new MemoryStream(zipped)))
                 Assert.Equal("a.txt", zis.GetNextEntry().Name);
 
@@ -26,7 +26,7 @@ namespace Programer.Tests
             try
             {
                 Environment.CurrentDirectory = dir;
-                Assert.Equal("hello zip, hello zip, hello zip", ZIP.ZIP.UnzipString(ZIP.ZIP.Zip("a.txt")));
+                Assert.Equal("hello zip, šećer, hello zip", ZIP.ZIP.UnzipString(ZIP.ZIP.Zip("a.txt")));
             }
             finally
             {

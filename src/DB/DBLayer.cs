@@ -93,12 +93,15 @@ namespace Programer.DB
         /// </summary>
         public string ExeScalar(string strSProc, CommandType ct, Parameter[] parameter,ref String sError, string key)
         {
-            // The connection must already be created in DBLayer.DBConn; if it is null, Open throws
-            // before the try and the exception reaches the caller.
+            // The connection must already be created in DBLayer.DBConn; if it is null, or already
+            // open in another call, Open fails, the message goes to sError and the connection is
+            // left as it was.
             myConnection = GetConnection();
+            bool opened = false;
             try
             {
                 myConnection.Open();
+                opened = true;
                 string retVal;
                 DbCommand cmd = null;
                 switch (DBLayer.DBType)
@@ -127,18 +130,18 @@ namespace Programer.DB
             catch (SqlException ex)
             {
                 sError = ex.Message;
-                myConnection.Close();
+                if (opened) myConnection.Close();
                 return "";
             }
             catch (Exception eex)
             {
                 sError = eex.Message;
-                myConnection.Close();
+                if (opened) myConnection.Close();
                 return "";
             }
             finally
             {
-                myConnection.Close();
+                if (opened) myConnection.Close();
             }
         }
         public string ExeScalar(string strSProc,ref String sError, string key)
@@ -151,14 +154,13 @@ namespace Programer.DB
         public int ExeNonQuery(string strSProc, CommandType ct, Parameter[] parameter, ref string sError, string key)
         {
             // A session in mode All reuses the connection and transaction stored under this key,
-            // so BeginTransaction must have been called with the same key first. The casts to
-            // SqlTransaction and SqlConnection make this path work only with SQL Server objects.
+            // so BeginTransaction must have been called with the same key first.
             if (mySession["TransactionMode" + key] != null && (TransactionModes)mySession["TransactionMode" + key] == TransactionModes.All)
             {
                 
-                myTransaction = ((SqlTransaction)mySession["Transaction" + key]);
+                myTransaction = ((DbTransaction)mySession["Transaction" + key]);
                 transactionMode = (TransactionModes)mySession["TransactionMode" + key];
-                myConnection = ((SqlConnection)mySession["Connection" + key]);
+                myConnection = ((DbConnection)mySession["Connection" + key]);
             }
             else if (mySession["TransactionMode" + key] != null && (TransactionModes)mySession["TransactionMode" + key] == TransactionModes.OnePerOne)
             {
@@ -167,18 +169,20 @@ namespace Programer.DB
                 // BeginTransaction sets myConnection to the shared DBLayer.DBConn, so the command
                 // below runs on that connection.
                 BeginTransaction(key);
-                myTransaction = (SqlTransaction)mySession["Transaction" + key];                
+                myTransaction = (DbTransaction)mySession["Transaction" + key];                
             }
             else
             {
                 // With no transaction mode stored for the key, the shared DBLayer.DBConn is opened
                 // here and closed again after the call.
+                transactionMode = TransactionModes.None;
                 myConnection = GetConnection();
             }
 
             // Stays 0 when the command fails, so a caller sees 0 rows and reads the reason from
             // sError.
             int returnValue = 0;
+            bool opened = false;
             try
             {
                 DbCommand cmd = null;
@@ -198,8 +202,6 @@ namespace Programer.DB
                 cmd.CommandType = ct;
                 cmd.CommandText = strSProc;
                 this.FillParameter(cmd, parameter);
-                // transactionMode is an instance field, so a mode set by an earlier call on this
-                // object carries into this one when no mode is stored for the key.
                 if (transactionMode == TransactionModes.All)
                 {
                     cmd.Transaction = myTransaction;
@@ -214,6 +216,7 @@ namespace Programer.DB
                     // Only the None path opens the connection here; in the transaction paths it is
                     // already open.
                     myConnection.Open();
+                    opened = true;
                 }
                 returnValue = cmd.ExecuteNonQuery();
                 sError = "OK";
@@ -238,7 +241,7 @@ namespace Programer.DB
                 {
                     RollBackTransaction(key);
                 }
-                else if (transactionMode == TransactionModes.None)
+                else if (transactionMode == TransactionModes.None && opened)
                 {
                     myConnection.Close();
                 }
@@ -251,7 +254,7 @@ namespace Programer.DB
                 {
                     RollBackTransaction(key);
                 }
-                else if (transactionMode == TransactionModes.None)
+                else if (transactionMode == TransactionModes.None && opened)
                 {
                     myConnection.Close();
                 }
@@ -261,7 +264,7 @@ namespace Programer.DB
             {
                 // The finally block closes the connection again after a catch has closed it; a
                 // second Close on an already closed connection is allowed.
-                if (transactionMode == TransactionModes.None)
+                if (transactionMode == TransactionModes.None && opened)
                 {
                     myConnection.Close();
                 }
@@ -280,22 +283,24 @@ namespace Programer.DB
             if (mySession["TransactionMode" + key] != null && (TransactionModes)mySession["TransactionMode" + key] == TransactionModes.All)
             {
                 
-                myTransaction = ((SqlTransaction)mySession["Transaction" + key]);
+                myTransaction = ((DbTransaction)mySession["Transaction" + key]);
                 transactionMode = (TransactionModes)mySession["TransactionMode" + key];
-                myConnection = ((SqlConnection)mySession["Connection" + key]);
+                myConnection = ((DbConnection)mySession["Connection" + key]);
             }
             else if (mySession["TransactionMode" + key] != null && (TransactionModes)mySession["TransactionMode" + key] == TransactionModes.OnePerOne)
             {
                 transactionMode = (TransactionModes)mySession["TransactionMode" + key];
                 BeginTransaction(key);
-                myTransaction = (SqlTransaction)mySession["Transaction" + key];                
+                myTransaction = (DbTransaction)mySession["Transaction" + key];                
             }
             else
             {
+                transactionMode = TransactionModes.None;
                 myConnection = GetConnection();
             }
 
             int returnValue = 0;
+            bool opened = false;
             try
             {
                 DbCommand cmd = null;
@@ -326,6 +331,7 @@ namespace Programer.DB
                 else if (transactionMode == TransactionModes.None)
                 {
                     myConnection.Open();
+                    opened = true;
                 }
                 returnValue = cmd.ExecuteNonQuery();
                 
@@ -345,7 +351,7 @@ namespace Programer.DB
                 {
                     RollBackTransaction(key);
                 }
-                else if (transactionMode == TransactionModes.None)
+                else if (transactionMode == TransactionModes.None && opened)
                 {
                     myConnection.Close();
                 }
@@ -358,7 +364,7 @@ namespace Programer.DB
                 {
                     RollBackTransaction(key);
                 }
-                else if (transactionMode == TransactionModes.None)
+                else if (transactionMode == TransactionModes.None && opened)
                 {
                     myConnection.Close();
                 }
@@ -366,7 +372,7 @@ namespace Programer.DB
             }
             finally
             {
-                if (transactionMode == TransactionModes.None)
+                if (transactionMode == TransactionModes.None && opened)
                 {
                     myConnection.Close();
                 }
@@ -476,6 +482,7 @@ namespace Programer.DB
             // The command is given DBConn too, so opening myConnection opens the same connection
             // the reader uses.
             myConnection = GetConnection();
+            bool opened = false;
             try
             {
                 DbCommand cmd = null;
@@ -496,6 +503,7 @@ namespace Programer.DB
                 cmd.CommandText = strSProc;
                 FillParameter(cmd, parameter);
                 myConnection.Open();
+                opened = true;
                 // CloseConnection closes the shared DBConn when the caller closes the reader, so
                 // the reader must be closed before the next call on that connection.
                 DbDataReader myDbReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);                
@@ -503,20 +511,23 @@ namespace Programer.DB
             }
             catch (SqlException ex)
             {
-                // On failure the message is dropped and null is returned, so callers must check
-                // for null.
+                // On failure the message is dropped, the connection opened here is closed and null
+                // is returned, so callers must check for null.
                 string errMsg = ex.Message;
+                if (opened) myConnection.Close();
                 return null;
             }
             catch (Exception eex)
             {
                 string errMsg = eex.Message;
+                if (opened) myConnection.Close();
                 return null;
             }
         }
         public DbDataReader DataReaderSPWS(string strSProc)
         {
             myConnection = GetConnection();
+            bool opened = false;
             try
             {
                 DbCommand cmd = null;
@@ -536,17 +547,20 @@ namespace Programer.DB
                 cmd.CommandType = CommandType.Text;
                 cmd.CommandText = strSProc;
                 myConnection.Open();
+                opened = true;
                 DbDataReader myDbReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
                 return myDbReader;
             }
             catch (SqlException ex)
             {
                 string errMsg = ex.Message;
+                if (opened) myConnection.Close();
                 return null;
             }
             catch (Exception eex)
             {
                 string errMsg = eex.Message;
+                if (opened) myConnection.Close();
                 return null;
             }
         }
@@ -726,17 +740,17 @@ namespace Programer.DB
             
             // The connection is closed even when no transaction is stored; if no connection is
             // stored either, the cast value is null and Close throws.
-            if ((SqlTransaction)mySession["Transaction" + key] != null)
-            ((SqlTransaction)mySession["Transaction" + key]).Commit();
-            ((SqlConnection)mySession["Connection" + key]).Close();
+            if ((DbTransaction)mySession["Transaction" + key] != null)
+            ((DbTransaction)mySession["Transaction" + key]).Commit();
+            ((DbConnection)mySession["Connection" + key]).Close();
             mySession.Remove("Connection" + key);
             mySession.Remove("Transaction" + key);
         }        
         public void RollBackTransaction(string key)
         {
-            if ((SqlTransaction)mySession["Transaction" + key] != null)            
-            ((SqlTransaction)mySession["Transaction" + key]).Rollback();
-            ((SqlConnection)mySession["Connection" + key]).Close();
+            if ((DbTransaction)mySession["Transaction" + key] != null)            
+            ((DbTransaction)mySession["Transaction" + key]).Rollback();
+            ((DbConnection)mySession["Connection" + key]).Close();
             mySession.Remove("Connection" + key);
             mySession.Remove("Transaction" + key);
         }

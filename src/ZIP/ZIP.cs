@@ -61,15 +61,16 @@ namespace Programer.ZIP
                     {
                         int size = (int)theEntry.Size;
                         byte[] unziped = new byte[size];
+                        long ukupno = 0;
                         do
                         {
-                            // Each Read starts at offset 0, so a read that comes back in parts
-                            // would overwrite earlier bytes.
-                            size = zipStream.Read(unziped, 0, unziped.Length);
+                            // Each Read goes on at the offset the last one reached, as in Unzip.
+                            size = zipStream.Read(unziped, (int)ukupno, unziped.Length - (int)ukupno);
+                            ukupno += size;
                         } while (0 < size);
                         zipStream.Close();
-                        // Decoded as ASCII, so bytes above 127 become "?".
-                        return ASCIIEncoding.ASCII.GetString(unziped,0,unziped.Length);
+                        // Decoded as UTF-8.
+                        return Encoding.UTF8.GetString(unziped,0,unziped.Length);
                     }
                     else return null;
                 }
