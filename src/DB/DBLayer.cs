@@ -45,7 +45,7 @@ namespace Programer.DB
             switch (DBType)
             {
                 case DatabaseType.OLEDB: return new OleDbConnection(ConnectionString);    
-                case (DatabaseType.SQLServerDB): return new SqlConnection(ConnectionString);
+                case DatabaseType.SQLServerDB: return new SqlConnection(ConnectionString);
                 case DatabaseType.ODBCDB: return new OdbcConnection(ConnectionString);    
                 default: return null;
             }
@@ -408,8 +408,7 @@ namespace Programer.DB
         private DbParameter GetParameter(Parameter param)
         {
          DbParameter returnValue=null;
-         DatabaseType dbType=DBLayer.DBType;
-         switch(dbType)
+         switch(DBLayer.DBType)
          {
           case DatabaseType.SQLServerDB:
            returnValue = new SqlParameter();
@@ -506,20 +505,17 @@ namespace Programer.DB
                 opened = true;
                 // CloseConnection closes the shared DBConn when the caller closes the reader, so
                 // the reader must be closed before the next call on that connection.
-                DbDataReader myDbReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);                
-                return myDbReader;
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
-            catch (SqlException ex)
+            catch (SqlException)
             {
                 // On failure the message is dropped, the connection opened here is closed and null
                 // is returned, so callers must check for null.
-                string errMsg = ex.Message;
                 if (opened) myConnection.Close();
                 return null;
             }
-            catch (Exception eex)
+            catch (Exception)
             {
-                string errMsg = eex.Message;
                 if (opened) myConnection.Close();
                 return null;
             }
@@ -548,18 +544,15 @@ namespace Programer.DB
                 cmd.CommandText = strSProc;
                 myConnection.Open();
                 opened = true;
-                DbDataReader myDbReader = cmd.ExecuteReader(CommandBehavior.CloseConnection);
-                return myDbReader;
+                return cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
-            catch (SqlException ex)
+            catch (SqlException)
             {
-                string errMsg = ex.Message;
                 if (opened) myConnection.Close();
                 return null;
             }
-            catch (Exception eex)
+            catch (Exception)
             {
-                string errMsg = eex.Message;
                 if (opened) myConnection.Close();
                 return null;
             }
@@ -594,14 +587,12 @@ namespace Programer.DB
                 }
                 return adapter;
             }
-            catch (DbException err)
+            catch (DbException)
             {
-                string errMsg = err.Message;
                 return null;
             }
-            catch (Exception err)
+            catch (Exception)
             {
-                string errMsg = err.Message;
                 return null;
             }
         }
@@ -617,14 +608,12 @@ namespace Programer.DB
                 myDataAdapter.Fill(data); if (data != null && data.Rows.Count > 0)
                 return data.Rows[0]; else return null;
             }
-            catch (SqlException ex)
+            catch (SqlException)
             {
-                string errMsg = ex.Message;
                 return null;
             }
-            catch (Exception eex)
+            catch (Exception)
             {
-                string errMsg = eex.Message;
                 return null;
             }
         }
@@ -637,14 +626,12 @@ namespace Programer.DB
                 myDataAdapter.Fill(data);
                 return data;
             }
-            catch (SqlException ex)
+            catch (SqlException)
             {
-                string errMsg = ex.Message;
                 return null;
             }
-            catch (Exception eex)
+            catch (Exception)
             {
-                string errMsg = eex.Message;
                 return null;
             }
         }
@@ -740,7 +727,7 @@ namespace Programer.DB
             
             // The connection is closed even when no transaction is stored; if no connection is
             // stored either, the cast value is null and Close throws.
-            if ((DbTransaction)mySession["Transaction" + key] != null)
+            if (mySession["Transaction" + key] != null)
             ((DbTransaction)mySession["Transaction" + key]).Commit();
             ((DbConnection)mySession["Connection" + key]).Close();
             mySession.Remove("Connection" + key);
@@ -748,7 +735,7 @@ namespace Programer.DB
         }        
         public void RollBackTransaction(string key)
         {
-            if ((DbTransaction)mySession["Transaction" + key] != null)            
+            if (mySession["Transaction" + key] != null)
             ((DbTransaction)mySession["Transaction" + key]).Rollback();
             ((DbConnection)mySession["Connection" + key]).Close();
             mySession.Remove("Connection" + key);
@@ -763,8 +750,7 @@ namespace Programer.DB
             get { return transactionMode; }
             set
             {
-                if (transactionMode != value)
-                    transactionMode = value;
+                transactionMode = value;
             }
         }
         #endregion
