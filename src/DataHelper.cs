@@ -13,7 +13,7 @@ namespace Programer
         /// default (false, 0) for other value types and null otherwise. Any failure returns null,
         /// and properties set before it stay set.
         /// </summary>
-        public static object GetObjectByDataRow(DataRow dr,object ocit)
+        public static object GetObjectByDataRow(DataRow dr,object ob)
         {
             try
             {
@@ -21,20 +21,20 @@ namespace Programer
                 PropertyInfo tmpprop;
                 foreach (DataColumn dc in dr.Table.Columns)
                 {
-                    tmpprop = ocit.GetType().GetProperty(dc.ColumnName);
+                    tmpprop = ob.GetType().GetProperty(dc.ColumnName);
                     if (tmpprop != null)
                     {
                         if (dr[dc.ColumnName] != DBNull.Value)
-                            tmpprop.SetValue(ocit, Convert.ChangeType(dr[dc.ColumnName], tmpprop.PropertyType), null);
+                            tmpprop.SetValue(ob, Convert.ChangeType(dr[dc.ColumnName], tmpprop.PropertyType), null);
                         else if (tmpprop.PropertyType == typeof(int) || tmpprop.PropertyType == typeof(double) || tmpprop.PropertyType == typeof(float) || tmpprop.PropertyType == typeof(decimal))
-                            tmpprop.SetValue(ocit, Convert.ChangeType(0, tmpprop.PropertyType), null);
+                            tmpprop.SetValue(ob, Convert.ChangeType(0, tmpprop.PropertyType), null);
                         else if (tmpprop.PropertyType == typeof(DateTime))
-                                tmpprop.SetValue(ocit, Convert.ChangeType(DateTime.MinValue, tmpprop.PropertyType), null);
+                                tmpprop.SetValue(ob, DateTime.MinValue, null);
                             else
-                                tmpprop.SetValue(ocit, tmpprop.PropertyType.IsValueType ? Activator.CreateInstance(tmpprop.PropertyType) : null, null);
+                                tmpprop.SetValue(ob, tmpprop.PropertyType.IsValueType ? Activator.CreateInstance(tmpprop.PropertyType) : null, null);
                     }
                 }
-                return ocit;
+                return ob;
             }
             catch (Exception)
             {
@@ -97,12 +97,10 @@ namespace Programer
                 case 2: MessageBox.Show(Msg, "ERROR", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1); return true;                    
                 case 3: MessageBox.Show(Msg, "QUESTION", MessageBoxButtons.OK, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1); return true;                    
                 case 4:
-                    DialogResult dialogResult = MessageBox.Show(Msg, "QUESTION", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
-                    if (dialogResult == DialogResult.Yes) return true; else return false;
+                    return MessageBox.Show(Msg, "QUESTION", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.Yes;
 
                 case 5:
-                    DialogResult dialogResultOkCancel = MessageBox.Show(Msg, "QUESTION", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1);
-                    if (dialogResultOkCancel == DialogResult.OK) return true; else return false;
+                    return MessageBox.Show(Msg, "QUESTION", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.OK;
             }
             return true;
         }
