@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib.Checksum;
+using ICSharpCode.SharpZipLib.Zip.Compression;
 using System.IO;
 namespace Programer.ZIP
 {
@@ -25,12 +26,12 @@ namespace Programer.ZIP
                         // entry is read.
                         int size = (int)theEntry.Size;
                         byte[] unziped = new byte[size];
-                        long ukupno = 0;
+                        int ukupno = 0;
                         do
                         {
                             // Reads keep adding to the offset until Read returns 0, because one
                             // Read may return fewer bytes than asked.
-                            size = zipStream.Read(unziped, (int)ukupno, unziped.Length - (int)ukupno);
+                            size = zipStream.Read(unziped, ukupno, unziped.Length - ukupno);
                             ukupno += size;
                         } while (size != 0);
                         zipStream.Close();
@@ -61,11 +62,11 @@ namespace Programer.ZIP
                     {
                         int size = (int)theEntry.Size;
                         byte[] unziped = new byte[size];
-                        long ukupno = 0;
+                        int ukupno = 0;
                         do
                         {
                             // Each Read goes on at the offset the last one reached, as in Unzip.
-                            size = zipStream.Read(unziped, (int)ukupno, unziped.Length - (int)ukupno);
+                            size = zipStream.Read(unziped, ukupno, unziped.Length - ukupno);
                             ukupno += size;
                         } while (0 < size);
                         zipStream.Close();
@@ -96,7 +97,7 @@ namespace Programer.ZIP
 
             MemoryStream ms = new MemoryStream();
             ZipOutputStream zipOut = new ZipOutputStream(ms);
-            zipOut.SetLevel(9);
+            zipOut.SetLevel(Deflater.BEST_COMPRESSION);
             ZipEntry entry = new ZipEntry(entryName);
             entry.DateTime = DateTime.Now;
             entry.Size = fs.Length;
