@@ -404,7 +404,7 @@ namespace Programer.DB
         #endregion
 
         #region ParameterFillers
-        // Returns the appropriate parameter object. Uses the enum Databases to determine what db parameter to return
+        // Returns the appropriate parameter object. Uses DBLayer.DBType to determine what db parameter to return
         private DbParameter GetParameter(Parameter param)
         {
          DbParameter returnValue=null;
@@ -456,13 +456,13 @@ namespace Programer.DB
             }         
          return returnValue;
         }
-        // populates the SQL command object with the correct parameters
-        private void FillParameter(DbCommand mySqlCommand,Parameter[] parameter )
+        // populates the command object with the correct parameters
+        private void FillParameter(DbCommand myCommand,Parameter[] parameter )
         {
          if (parameter!=null)
           {
            for(int i=0;i<parameter.Length;i++)
-            mySqlCommand.Parameters.Add(GetParameter(parameter[i]));
+            myCommand.Parameters.Add(GetParameter(parameter[i]));
           }
         }
         #endregion
